@@ -1,0 +1,76 @@
+using System.IO;
+using System.Reflection;
+
+namespace SoltaDor
+{
+    /// <summary>
+    /// Reads resources embedded in the assembly that calls these methods; the line-reading method
+    /// uses the entry assembly instead.
+    /// </summary>
+    public static class ResourceHelper
+    {
+        public static string GetStringFromResource(string resourceName)
+        {
+            string result;
+            // GetCallingAssembly resolves to the assembly that invoked this method, so each caller
+            // reads its own resources.
+            Assembly entryAssembly = Assembly.GetCallingAssembly();
+
+            using (Stream fileStream = entryAssembly.GetManifestResourceStream(resourceName))
+            using (StreamReader reader = new StreamReader(fileStream))
+                result = reader.ReadToEnd();
+
+            return result;
+        }
+
+        public static byte[] BinaryFromResource(string resourceName)
+        {
+            byte[] result;
+            Assembly entryAssembly = Assembly.GetCallingAssembly();
+
+            using (Stream fileStream = entryAssembly.GetManifestResourceStream(resourceName))
+            using (BinaryReader reader = new BinaryReader(fileStream))
+                result = reader.ReadBytes(100000000);
+
+            return result;
+        }
+
+        /// <summary>
+        /// The caller owns the returned stream and must dispose it.
+        /// </summary>
+        public static Stream StreamFromResource(string resourceName)
+        {
+            Assembly entryAssembly = Assembly.GetCallingAssembly();
+            return entryAssembly.GetManifestResourceStream(resourceName);
+        }
+
+        public static System.Collections.Generic.List<string> GetLinesFromResources(string resourceName)
+        {
+            // Uses the entry assembly, not the caller, so a resource embedded in a library is not
+            // found here.
+            Assembly entryAssembly = Assembly.GetEntryAssembly();
+            try
+            {
+                using (Stream fileStream = entryAssembly.GetManifestResourceStream(resourceName))
+                using (StreamReader reader = new StreamReader(fileStream))
+                {
+                    System.Collections.Generic.List<string> result = new System.Collections.Generic.List<string>();
+                    string line = reader.ReadLine();
+                    while (line != null)
+                    {
+                        result.Add(line.Trim());
+                        line = reader.ReadLine();
+                    }
+
+                    return result;
+                }
+            }
+            catch (System.Exception ex)
+            {
+                // Wraps any failure, including a missing resource, with the entry assembly's full
+                // name as the message.
+                throw new System.Exception(entryAssembly.FullName, ex);
+            }
+        }
+    }
+}
