@@ -548,6 +548,7 @@ namespace SoltaDor
 
         public static void DebugPrintCommandText(SqlCommand cmd)
         {
+            System.Diagnostics.Debug.WriteLine(GetCommandTextPrivate(cmd));
         }
 
         private static string GetCommandTextPrivate(SqlCommand cmd)
