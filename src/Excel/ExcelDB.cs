@@ -685,7 +685,7 @@ namespace SoltaDor.Excel
                 if (range.IndexOf(":", StringComparison.Ordinal) > 0)
                 {
                     string cellname =
-                        range.Substring(0, (range.IndexOf(":", StringComparison.Ordinal) - 1));
+                        RangeHandler.RangeToStartColumn(range);
                     int startcol = RangeHandler.ColNumber(cellname);
                     for (int n = 0; n < dt.Columns.Count; n++)
                     {
