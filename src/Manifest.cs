@@ -47,18 +47,14 @@ namespace SoltaDor
             {
                 TableName = "Files";
                 input_fileColumn = Columns.Add("input_file", typeof(string));
-                messageColumn = Columns.Add("message", typeof(string));
-                IsCOMColumn = Columns.Add("IsCOM", typeof(bool));
-                HasManifestColumn = Columns.Add("HasManifest", typeof(bool));
-                ManifestConflictColumn = Columns.Add("ManifestConflict", typeof(bool));
+                Columns.Add("message", typeof(string));
+                Columns.Add("IsCOM", typeof(bool));
+                Columns.Add("HasManifest", typeof(bool));
+                Columns.Add("ManifestConflict", typeof(bool));
                 PrimaryKey = new DataColumn[] { input_fileColumn };
             }
 
             internal DataColumn input_fileColumn { get; private set; }
-            internal DataColumn messageColumn { get; private set; }
-            internal DataColumn IsCOMColumn { get; private set; }
-            internal DataColumn HasManifestColumn { get; private set; }
-            internal DataColumn ManifestConflictColumn { get; private set; }
 
             public int Count
             {
@@ -90,18 +86,14 @@ namespace SoltaDor
             {
                 TableName = "Manifests";
                 idColumn = Columns.Add("id", typeof(string));
-                nameColumn = Columns.Add("name", typeof(string));
-                versionColumn = Columns.Add("version", typeof(string));
-                manifest_fileColumn = Columns.Add("manifest_file", typeof(string));
-                dll_dirColumn = Columns.Add("dll_dir", typeof(string));
+                Columns.Add("name", typeof(string));
+                Columns.Add("version", typeof(string));
+                Columns.Add("manifest_file", typeof(string));
+                Columns.Add("dll_dir", typeof(string));
                 PrimaryKey = new DataColumn[] { idColumn };
             }
 
             internal DataColumn idColumn { get; private set; }
-            internal DataColumn nameColumn { get; private set; }
-            internal DataColumn versionColumn { get; private set; }
-            internal DataColumn manifest_fileColumn { get; private set; }
-            internal DataColumn dll_dirColumn { get; private set; }
 
             public int Count
             {
