@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Collections.Specialized;
 using System.IO;
 using System.Net;
-using System.Net.Sockets;
 using System.Text;
 using System.Threading.Tasks;
 using Xunit;
@@ -22,10 +21,7 @@ namespace SoltaDor.Tests
         /// </summary>
         public PostSubmitterTests()
         {
-            var probe = new TcpListener(IPAddress.Loopback, 0);
-            probe.Start();
-            int port = ((IPEndPoint)probe.LocalEndpoint).Port;
-            probe.Stop();
+            int port = SqlServerFixture.FreeLoopbackPort();
             url = "http://127.0.0.1:" + port + "/echo/";
             listener.Prefixes.Add(url);
             listener.Start();

@@ -19,10 +19,7 @@ namespace SoltaDor.Tests
 
         public SqlServerFixture()
         {
-            var probe = new TcpListener(IPAddress.Loopback, 0);
-            probe.Start();
-            int port = ((IPEndPoint)probe.LocalEndpoint).Port;
-            probe.Stop();
+            int port = FreeLoopbackPort();
 
             string exe = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "SqlServer.exe");
             server = Process.Start(new ProcessStartInfo("mono", "\"" + exe + "\" " + port + " \"" + database + "\"")
@@ -38,6 +35,15 @@ namespace SoltaDor.Tests
         }
 
         public string ConnectionString { get; private set; }
+
+        internal static int FreeLoopbackPort()
+        {
+            var probe = new TcpListener(IPAddress.Loopback, 0);
+            probe.Start();
+            int port = ((IPEndPoint)probe.LocalEndpoint).Port;
+            probe.Stop();
+            return port;
+        }
 
         public void Dispose()
         {
