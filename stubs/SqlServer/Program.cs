@@ -6,14 +6,18 @@
  *   mono SqlServer.exe PORT DATABASE-FILE      listens on 127.0.0.1:PORT
  *
  * SQL batches, sp_executesql and stored procedures called by name are served. @name parameters
- * bind as they stand. "CREATE PROCEDURE name AS statement" is kept by the stand-in (in memory,
- * for as long as it runs), and calling that procedure runs its statement with the call's
- * parameters. Results go back as nvarchar(max), int, bigint, bit, float, datetime,
- * uniqueidentifier or varbinary(max) columns, by the values SQLite returns; a failing statement
- * comes back as a TDS error, which SqlClient throws as SqlException.
+ * bind as they stand. "CREATE PROCEDURE name [@p TYPE [= default], ...] AS statement" (the list
+ * may stand in parentheses; a default is a number, a quoted string or NULL) is kept by the
+ * stand-in (in memory, for as long as it runs), and calling that procedure runs its statement
+ * with the call's parameters. A declared parameter that the call leaves out takes its default;
+ * one without a default gives SQL Server's "expects parameter" error. Results go back as
+ * nvarchar(max), int, bigint, bit, float, datetime, uniqueidentifier or varbinary(max) columns,
+ * by the values SQLite returns; a failing statement comes back as a TDS error, which SqlClient
+ * throws as SqlException.
  */
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.Net;
 using System.Net.Sockets;
@@ -58,11 +62,17 @@ namespace SqlServerStandIn
         private static readonly byte[] Collation = { 0x09, 0x04, 0xD0, 0x00, 0x34 };
         private static readonly Encoding CodePage = Encoding.GetEncoding(1252);
         private static readonly DateTime BaseDate = new DateTime(1900, 1, 1);
-        private static readonly Dictionary<string, string> Procedures =
-            new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
+        private static readonly Dictionary<string, Procedure> Procedures =
+            new Dictionary<string, Procedure>(StringComparer.OrdinalIgnoreCase);
+        // One declared parameter: @name TYPE [= default], the default a number, a quoted string or NULL.
+        private const string Declaration =
+            @"(?<parameter>@\w+\s+\w+(?:\s*\([^)]*\))?(?:\s*=\s*(?:'(?:[^']|'')*'|[-+]?\d+(?:\.\d+)?|NULL))?)";
         private static readonly Regex CreateProcedure = new Regex(
-            @"^\s*CREATE\s+PROC(?:EDURE)?\s+(\S+)\s+AS\s+(.+)$",
+            @"^\s*CREATE\s+PROC(?:EDURE)?\s+(?<name>[^\s(]+)(?:\s+" + Declaration + @"(?:\s*,\s*" + Declaration
+            + @")*|\s*\(\s*" + Declaration + @"(?:\s*,\s*" + Declaration + @")*\s*\))?\s+AS\s+(?<body>.+)$",
             RegexOptions.IgnoreCase | RegexOptions.Singleline);
+        private static readonly Regex DeclaredParameter = new Regex(
+            @"^(?<name>@\w+).*?(?:=\s*(?<default>.+))?$", RegexOptions.Singleline);
 
         private readonly TcpClient client;
         private readonly Stream stream;
@@ -266,13 +276,28 @@ namespace SqlServerStandIn
                 }
                 if (procedure != null)
                 {
+                    Procedure called;
                     lock (Procedures)
                     {
-                        if (!Procedures.TryGetValue(procedure, out sql))
+                        if (!Procedures.TryGetValue(procedure, out called))
                         {
                             throw new KeyNotFoundException("Could not find stored procedure '" + procedure + "'.");
                         }
                     }
+                    foreach (KeyValuePair<string, object> declared in called.Parameters)
+                    {
+                        if (parameters.Exists(p => string.Equals(p.ParameterName, declared.Key, StringComparison.OrdinalIgnoreCase)))
+                        {
+                            continue;
+                        }
+                        if (declared.Value == null)
+                        {
+                            throw new KeyNotFoundException("Procedure or function '" + called.Name + "' expects parameter '"
+                                + declared.Key + "', which was not supplied.");
+                        }
+                        parameters.Add(new SqliteParameter(declared.Key, declared.Value));
+                    }
+                    sql = called.Body;
                 }
                 Execute(sql, parameters, reply, true);
             }
@@ -292,9 +317,16 @@ namespace SqlServerStandIn
             Match create = CreateProcedure.Match(sql);
             if (create.Success)
             {
+                var created = new Procedure { Name = create.Groups["name"].Value, Body = create.Groups["body"].Value };
+                foreach (Capture parameter in create.Groups["parameter"].Captures)
+                {
+                    Match declared = DeclaredParameter.Match(parameter.Value);
+                    created.Parameters.Add(new KeyValuePair<string, object>(declared.Groups["name"].Value,
+                        declared.Groups["default"].Success ? DefaultValue(declared.Groups["default"].Value) : null));
+                }
                 lock (Procedures)
                 {
-                    Procedures[create.Groups[1].Value] = create.Groups[2].Value;
+                    Procedures[created.Name] = created;
                 }
                 reply.Done(done, 0, 0, 0);
                 return;
@@ -327,6 +359,26 @@ namespace SqlServerStandIn
                     reply.Done(done, 0x0002, 0, 0);
                 }
             }
+        }
+
+        /// <summary>
+        /// A declared default as a value: a quoted string, NULL (DBNull) or a number.
+        /// </summary>
+        private static object DefaultValue(string text)
+        {
+            if (text.StartsWith("'"))
+            {
+                return text.Substring(1, text.Length - 2).Replace("''", "'");
+            }
+            if (text.Equals("NULL", StringComparison.OrdinalIgnoreCase))
+            {
+                return DBNull.Value;
+            }
+            if (text.Contains("."))
+            {
+                return double.Parse(text, CultureInfo.InvariantCulture);
+            }
+            return long.Parse(text, CultureInfo.InvariantCulture);
         }
 
         /// <summary>
@@ -472,6 +524,17 @@ namespace SqlServerStandIn
             reply.Byte(0xAA);
             reply.UShort(error.Length);
             reply.Bytes(error.ToArray());
+        }
+
+        /// <summary>
+        /// A procedure kept by CREATE PROCEDURE: its statement and its declared parameters, each
+        /// with its default, or null where it has none.
+        /// </summary>
+        private class Procedure
+        {
+            public string Name;
+            public string Body;
+            public readonly List<KeyValuePair<string, object>> Parameters = new List<KeyValuePair<string, object>>();
         }
 
         /// <summary>

@@ -66,18 +66,22 @@ namespace SoltaDor.Tests
         }
 
         [Fact]
-        public void StoredProcedure_TakesParametersAndNamesTheTable()
+        public void StoredProcedure_TakesParametersAndNamesTheTable_AnEmptyValueLeavesTheDefault()
         {
             string table = CreateItems("ProcItems");
-            Run("CREATE PROCEDURE ItemsAbove AS SELECT name FROM " + table + " WHERE price > @min ORDER BY id");
+            Run("CREATE PROCEDURE ItemsAbove @min INT = 1 AS SELECT name FROM " + table + " WHERE price > @min ORDER BY id");
             using (var conn = new SqlConnection(connectionString))
             {
-                SqlCommand cmd = DBHelper.CreateSqlCommand(conn, "ItemsAbove", CommandType.StoredProcedure);
-                DBHelper.AddDouble(cmd, "@min", "1");
-                DataTable dt = DBHelper.GetDataTable(cmd);
+                SqlCommand given = DBHelper.CreateSqlCommand(conn, "ItemsAbove", CommandType.StoredProcedure);
+                DBHelper.AddInt(given, "@min", "0");
+                DataTable dt = DBHelper.GetDataTable(given);
 
                 Assert.Equal("ItemsAbove", dt.TableName);
-                Assert.Equal("Bolt", Assert.Single(dt.Rows.Cast<DataRow>())["name"]);
+                Assert.Equal(new object[] { "Nut", "Bolt" }, dt.Rows.Cast<DataRow>().Select(r => r["name"]));
+
+                SqlCommand empty = DBHelper.CreateSqlCommand(conn, "ItemsAbove", CommandType.StoredProcedure);
+                DBHelper.AddInt(empty, "@min", "");
+                Assert.Equal("Bolt", Assert.Single(DBHelper.GetDataTable(empty).Rows.Cast<DataRow>())["name"]);
             }
         }
 
