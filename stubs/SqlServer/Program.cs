@@ -66,13 +66,13 @@ namespace SqlServerStandIn
             new Dictionary<string, Procedure>(StringComparer.OrdinalIgnoreCase);
         // One declared parameter: @name TYPE [= default], the default a number, a quoted string or NULL.
         private const string Declaration =
-            @"(?<parameter>@\w+\s+\w+(?:\s*\([^)]*\))?(?:\s*=\s*(?:'(?:[^']|'')*'|[-+]?\d+(?:\.\d+)?|NULL))?)";
+            @"(?<variable>@\w+)\s+\w+(?:\s*\([^)]*\))?(?:\s*=\s*(?<default>'(?:[^']|'')*'|[-+]?\d+(?:\.\d+)?|NULL))?";
+        private const string DeclarationList = Declaration + @"(?:\s*,\s*" + Declaration + ")*";
         private static readonly Regex CreateProcedure = new Regex(
-            @"^\s*CREATE\s+PROC(?:EDURE)?\s+(?<name>[^\s(]+)(?:\s+" + Declaration + @"(?:\s*,\s*" + Declaration
-            + @")*|\s*\(\s*" + Declaration + @"(?:\s*,\s*" + Declaration + @")*\s*\))?\s+AS\s+(?<body>.+)$",
+            @"^\s*CREATE\s+PROC(?:EDURE)?\s+(?<name>[^\s(]+)(?:\s+(?<list>" + DeclarationList
+            + @")|\s*\(\s*(?<list>" + DeclarationList + @")\s*\))?\s+AS\s+(?<body>.+)$",
             RegexOptions.IgnoreCase | RegexOptions.Singleline);
-        private static readonly Regex DeclaredParameter = new Regex(
-            @"^(?<name>@\w+).*?(?:=\s*(?<default>.+))?$", RegexOptions.Singleline);
+        private static readonly Regex DeclaredParameter = new Regex(Declaration, RegexOptions.IgnoreCase);
 
         private readonly TcpClient client;
         private readonly Stream stream;
@@ -318,10 +318,9 @@ namespace SqlServerStandIn
             if (create.Success)
             {
                 var created = new Procedure { Name = create.Groups["name"].Value, Body = create.Groups["body"].Value };
-                foreach (Capture parameter in create.Groups["parameter"].Captures)
+                foreach (Match declared in DeclaredParameter.Matches(create.Groups["list"].Value))
                 {
-                    Match declared = DeclaredParameter.Match(parameter.Value);
-                    created.Parameters.Add(new KeyValuePair<string, object>(declared.Groups["name"].Value,
+                    created.Parameters.Add(new KeyValuePair<string, object>(declared.Groups["variable"].Value,
                         declared.Groups["default"].Success ? DefaultValue(declared.Groups["default"].Value) : null));
                 }
                 lock (Procedures)
