@@ -63,10 +63,7 @@ namespace SoltaDor
 
             public FilesRow AddFilesRow(string input_file, string message, bool IsCOM, bool HasManifest, bool ManifestConflict)
             {
-                var row = (FilesRow)NewRow();
-                row.ItemArray = new object[] { input_file, message, IsCOM, HasManifest, ManifestConflict };
-                Rows.Add(row);
-                return row;
+                return (FilesRow)Rows.Add(input_file, message, IsCOM, HasManifest, ManifestConflict);
             }
 
             protected override DataRow NewRowFromBuilder(DataRowBuilder builder)
@@ -102,10 +99,7 @@ namespace SoltaDor
 
             public ManifestsRow AddManifestsRow(string id, string name, string version, string manifest_file, string dll_dir)
             {
-                var row = (ManifestsRow)NewRow();
-                row.ItemArray = new object[] { id, name, version, manifest_file, dll_dir };
-                Rows.Add(row);
-                return row;
+                return (ManifestsRow)Rows.Add(id, name, version, manifest_file, dll_dir);
             }
 
             protected override DataRow NewRowFromBuilder(DataRowBuilder builder)
@@ -133,10 +127,7 @@ namespace SoltaDor
 
             public mapRow AddmapRow(FilesRow parentFilesRow, ManifestsRow parentManifestsRow)
             {
-                var row = (mapRow)NewRow();
-                row.ItemArray = new object[] { parentFilesRow.input_file, parentManifestsRow.id };
-                Rows.Add(row);
-                return row;
+                return (mapRow)Rows.Add(parentFilesRow.input_file, parentManifestsRow.id);
             }
 
             protected override DataRow NewRowFromBuilder(DataRowBuilder builder)
