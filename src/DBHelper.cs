@@ -150,12 +150,13 @@ namespace SoltaDor
                 // Each column becomes a placeholder pair such as "Id" : "Id0¾", keyed by the
                 // column Caption. Row values are substituted into these placeholders, so every
                 // value comes out as a JSON string and DBNull becomes "". For columns Id and Name
-                // the header is "Id" : "Id0¾","Name" : "Name1¾".
-                headerContent += "\"" + StrColNames[I] + "\" : \"" + StrColNames[I] + I + "¾\",";
+                // the header is "Id" : "Id0¾","Name" : "Name1¾". Captions and values are escaped
+                // as JSON strings.
+                headerContent += "\"" + Utils.SafeJSON(StrColNames[I]) + "\" : \"" + StrColNames[I] + I + "¾\",";
             }
 
             //remove last comma
-            headerContent = headerContent.Substring(0, headerContent.Length - 1);
+            headerContent = headerContent.TrimEnd(',');
 
             StringBuilder jsonContent = new StringBuilder();
             jsonContent.Append("{\"" + Dt.TableName + "\" : [");
@@ -169,7 +170,7 @@ namespace SoltaDor
                 {
                     // The column index is part of the placeholder, so two columns with the same
                     // caption still get distinct markers.
-                    temp = temp.Replace(StrColNames[j] + j + "¾", Dt.Rows[i][j].ToString());
+                    temp = temp.Replace(StrColNames[j] + j + "¾", Utils.SafeJSON(Dt.Rows[i][j].ToString()));
                 }
 
                 jsonContent.Append(temp + "},");
@@ -208,6 +209,9 @@ namespace SoltaDor
         /// <returns></returns>
         public static string AsCSV(DataTable dt, string seperator)
         {
+            // A value that holds the separator, a quote or a line break is put in quotes, with its
+            // quotes doubled.
+            char[] quoted = (seperator + "\"\r\n").ToCharArray();
             //inject a space for better readibility
             seperator += " ";
             string[] Columns = dt.Columns.Cast<DataColumn>().Select(c => c.ColumnName).ToArray();
@@ -216,7 +220,8 @@ namespace SoltaDor
 
             foreach (DataRow dr in dt.Rows)
             {
-                var fields = Columns.Select(c => dr[c].ToString()).ToArray();
+                var fields = Columns.Select(c => dr[c].ToString())
+                    .Select(f => f.IndexOfAny(quoted) < 0 ? f : "\"" + f.Replace("\"", "\"\"") + "\"").ToArray();
                 out_.AppendLine(string.Join(seperator, fields));
             }
             return out_.ToString();
@@ -273,7 +278,11 @@ namespace SoltaDor
             {
                 throw new Exception("Not correct xml format!");
             }
-            xml = "<?xml version=\"1.0\" standalone=\"yes\"?>" + xml;
+            // Output that already starts with a declaration keeps it; a second one is malformed.
+            if (!xml.StartsWith("<?xml"))
+            {
+                xml = "<?xml version=\"1.0\" standalone=\"yes\"?>" + xml;
+            }
             TextReader tr = new StringReader(xml);
             var dataSet = new DataSet();
             dataSet.ReadXml(tr);              //convert to DataTable
@@ -403,20 +412,21 @@ namespace SoltaDor
             foreach (DataColumn dc in dr.Table.Columns)
             {
                 if (output.Length > 0) { output.Append("&"); }
-                output.Append(dc.ColumnName);
+                // Names and values are URL-encoded, as form parameters are.
+                output.Append(System.Web.HttpUtility.UrlEncode(dc.ColumnName));
                 output.Append("=");
                 string temp = dr[dc].ToString();
                 if (IsHtmlOrXML(temp))
                 {
                     // A value that looks like HTML or XML is sent as Base64 of its UTF-8 bytes, so
                     // its markup characters never appear in the pair string.
-                    output.Append(Convert.ToBase64String(System.Text.Encoding.UTF8.GetBytes(temp)));
+                    output.Append(System.Web.HttpUtility.UrlEncode(Convert.ToBase64String(System.Text.Encoding.UTF8.GetBytes(temp))));
                 }
                 else
                 {
                     // Commas become dots, so "3,14" from a comma-decimal culture becomes "3.14".
                     // This also applies to text values.
-                    output.Append(temp.Replace(",", "."));
+                    output.Append(System.Web.HttpUtility.UrlEncode(temp.Replace(",", ".")));
                 }
             }
             return output.ToString();

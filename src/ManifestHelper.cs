@@ -131,7 +131,7 @@ namespace SoltaDor
                 IntPtr z = NativeMethods.LockResource(y);
                 byte[] arr = new byte[(uint)res_size];
                 Marshal.Copy(z, arr, 0, (int)res_size);
-                string s1 = Encoding.ASCII.GetString(arr);
+                string s1 = Encoding.UTF8.GetString(arr);
                 // Both the double-quoted and the single-quoted form of the attribute are removed.
                 // If neither is present the strings are equal and nothing is written.
                 string s2 = s1.Replace("publicKeyToken=\"1fc8b3b9a1e18e3b\"", "");
@@ -142,22 +142,25 @@ namespace SoltaDor
                     return;
                 }
 
-                // The write-back uses BeginUpdateResource on the file path, and that needs the
-                // module released first. After this call hModule and the locked pointer must not
-                // be used again.
-                NativeMethods.FreeLibrary(hModule);  // free to unlock to access resource update
-                byte[] newResourceInBytes = Encoding.ASCII.GetBytes(s2);
-                IntPtr m = NativeMethods.BeginUpdateResource(file_in_process.input_file, false);
+                // One update collects every manifest of the file. processFile writes it with
+                // EndUpdateResource after the enumeration, once the module is released, since
+                // writing needs the file unlocked.
+                byte[] newResourceInBytes = Encoding.UTF8.GetBytes(s2);
+                if (update_in_process == IntPtr.Zero)
+                {
+                    update_in_process = NativeMethods.BeginUpdateResource(file_in_process.input_file, false);
+                }
+                // The rewritten manifest replaces the original in the language the original has.
+                ushort language = 1033;
+                NativeMethods.EnumResourceLanguages(hModule, (IntPtr)24, (IntPtr)lpszName,
+                    (h, type, name, lang, param) => { language = lang; return false; }, IntPtr.Zero);
                 // This takes the address of element 0, so it needs a non-empty array. That holds
                 // here because s2 differs from s1, so s1 had content.
                 fixed (byte* p = &newResourceInBytes[0])
                 {
-                    // The rewritten manifest is stored under language 1033, whatever language the
-                    // original resource used.
                     if (NativeMethods.UpdateResource(
-                        m, (IntPtr)24, (IntPtr)lpszName, 1033, (IntPtr)p, (uint)newResourceInBytes.Length))
+                        update_in_process, (IntPtr)24, (IntPtr)lpszName, language, (IntPtr)p, (uint)newResourceInBytes.Length))
                     {
-                        NativeMethods.EndUpdateResource(m, false);
                         file_in_process.message = "Updated successfully";
                     }
                     else
@@ -177,10 +180,7 @@ namespace SoltaDor
                 IntPtr z = NativeMethods.LockResource(y);
                 byte[] arr = new byte[(uint)res_size];
                 Marshal.Copy(z, arr, 0, (int)res_size);
-                string s1 = Encoding.ASCII.GetString(arr);
-                // The module is released inside the callback, while EnumResourceNames is still
-                // running on the same handle.
-                NativeMethods.FreeLibrary(hModule);
+                string s1 = Encoding.UTF8.GetString(arr);
 
                 this.FindSideBySide(s1, "Microsoft.VC");
             }
@@ -303,6 +303,14 @@ namespace SoltaDor
                 file_in_process = fr;
                 NativeMethods.EnumResNamesProc cbk = this.EnumResNameCallBack;
                 NativeMethods.EnumResourceNames(hModule, 24, cbk, IntPtr.Zero);
+                // The module is released once the enumeration is done, and only then is the
+                // update that ReplaceToken prepared written.
+                NativeMethods.FreeLibrary(hModule);
+                if (update_in_process != IntPtr.Zero)
+                {
+                    NativeMethods.EndUpdateResource(update_in_process, false);
+                    update_in_process = IntPtr.Zero;
+                }
             }
             else
             {
@@ -338,6 +346,7 @@ namespace SoltaDor
         }
         private ManifestHelper.Action m_action = Action.ReplaceToken;
         private Manifest.FilesRow file_in_process;
+        private IntPtr update_in_process;
         private string SxSdir;
 
         public enum Action

@@ -15,6 +15,12 @@ namespace SoltaDor
         /// </summary>
         internal delegate bool EnumResNamesProc(IntPtr hModule, int lpszType, int lpszName, IntPtr lParam);
 
+        /// <summary>
+        /// Called by EnumResourceLanguages for each language of the requested resource; returning
+        /// true continues the enumeration.
+        /// </summary>
+        internal delegate bool EnumResLangProc(IntPtr hModule, IntPtr lpType, IntPtr lpName, ushort wLanguage, IntPtr lParam);
+
         [DllImport("user32.dll")]
         internal static extern IntPtr SendMessage(IntPtr hWnd, uint Msg, IntPtr wParam, IntPtr lParam);
 
@@ -23,6 +29,9 @@ namespace SoltaDor
 
         [DllImport("kernel32.dll")]
         internal static extern bool EnumResourceNames(IntPtr hModule, int lpszType, EnumResNamesProc lpEnumFunc, IntPtr lParam);
+
+        [DllImport("kernel32.dll")]
+        internal static extern bool EnumResourceLanguages(IntPtr hModule, IntPtr lpType, IntPtr lpName, EnumResLangProc lpEnumFunc, IntPtr lParam);
 
         [DllImport("kernel32.dll")]
         internal static extern IntPtr FindResource(IntPtr hModule, int lpName, int lpType);

@@ -116,7 +116,8 @@ namespace SoltaDor
                 sb.AppendLine();
                 fileNum++;
             }
-            sb.AppendLine(seperator);
+            // The closing delimiter ends in two dashes.
+            sb.AppendLine(seperator + "--");
             sb.AppendLine();
         }
         else

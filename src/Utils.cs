@@ -28,6 +28,7 @@ namespace SoltaDor
             _proc.Start();
             // This blocks the caller until the started program exits.
             _proc.WaitForExit();
+            _proc.Dispose();
         }
 
         #endregion Shell Methods
@@ -70,7 +71,7 @@ namespace SoltaDor
                     pr.Dispose();
                     counter++;
                 }
-                catch (Exception) {}
+                catch (Exception) { pr.Dispose(); }
             }
             return counter;
 
@@ -92,8 +93,10 @@ namespace SoltaDor
                                     };
             var proc = new Process { StartInfo = procStartInfo };
             proc.Start();
-            // This returns right after starting, without waiting for the command to finish or
-            // reading its redirected output.
+            // The redirected output is read to its end, so the command never blocks on a full
+            // pipe, and this returns once the command has finished.
+            proc.StandardOutput.ReadToEnd();
+            proc.WaitForExit();
             proc.Close();
             proc = null;
             GC.Collect();
@@ -155,7 +158,12 @@ namespace SoltaDor
                 string execPath = Assembly.GetExecutingAssembly().CodeBase;
                 var myPath = new Uri(Path.GetDirectoryName(execPath)).LocalPath;
                 myPath = myPath.Replace("\\", "\\\\");
-                path = myPath.Substring(0, myPath.IndexOf("\\Local\\")) + "\\Roaming";
+                // Without a Local folder in the path, the system profile's own folder is kept.
+                int local = myPath.IndexOf("\\Local\\");
+                if (local >= 0)
+                {
+                    path = myPath.Substring(0, local) + "\\Roaming";
+                }
             }
             return path;
         }
@@ -211,6 +219,7 @@ namespace SoltaDor
             var sha1 = new SHA1CryptoServiceProvider();
 
             byte[] result = sha1.ComputeHash(byte_buff);
+            sha1.Dispose();
 
             // UrlTokenEncode replaces + and / with - and _ and swaps the padding for its count.
             // The 20-byte hash gives 27 characters plus "1", 28 in all.
@@ -371,7 +380,7 @@ namespace SoltaDor
         }
 
         // Make a string safe for JSON
-        private static string SafeJSON(string sIn)
+        internal static string SafeJSON(string sIn)
         {
             var sbOut = new StringBuilder(sIn.Length);
             foreach (char ch in sIn)

@@ -195,12 +195,29 @@ namespace SoltaDor.Excel
         public object GetValue(string sheetname, string cellname)
         {
             cellname = GetSingleCellRange(cellname);
-            EnsureOpen();
-            OleDbCommand cmd = CreateSelectCommand(sheetname, cellname);
-            // Returns the first column of the first row, or null when no row comes back.
-            object retValue = cmd.ExecuteScalar();
-            CloseOrKeep();
-            return retValue;
+            // A single cell has no header row, so it is read with HDR=No, as in SetValue.
+            bool header = Header;
+            if (header)
+            {
+                Header = false;
+            }
+
+            try
+            {
+                EnsureOpen();
+                OleDbCommand cmd = CreateSelectCommand(sheetname, cellname);
+                // Returns the first column of the first row, or null when no row comes back.
+                object retValue = cmd.ExecuteScalar();
+                CloseOrKeep();
+                return retValue;
+            }
+            finally
+            {
+                if (header)
+                {
+                    Header = true;
+                }
+            }
         }
 
         /// <summary>
@@ -211,12 +228,30 @@ namespace SoltaDor.Excel
         /// <param name="value">The value to set in the specified cell.</param>
         public void SetValue(string sheetname, string cellname, object value)
         {
-            EnsureOpen();
-            cellname = GetSingleCellRange(cellname);
-            OleDbCommand cmd =
-                GetSheetQuerySingleValueUpdate(sheetname, cellname, value);
-            cmd.ExecuteNonQuery();
-            CloseOrKeep();
+            // A single cell has no header row, so it is written with HDR=No, where its column is
+            // F1. Changing Header drops the connection, so the next EnsureOpen uses the new value.
+            bool header = Header;
+            if (header)
+            {
+                Header = false;
+            }
+
+            try
+            {
+                EnsureOpen();
+                cellname = GetSingleCellRange(cellname);
+                OleDbCommand cmd =
+                    GetSheetQuerySingleValueUpdate(sheetname, cellname, value);
+                cmd.ExecuteNonQuery();
+                CloseOrKeep();
+            }
+            finally
+            {
+                if (header)
+                {
+                    Header = true;
+                }
+            }
         }
 
         /// <summary>
@@ -468,9 +503,16 @@ namespace SoltaDor.Excel
                 dt = tmpDt;
             }
 
-            // Rows added through the table get key values from seed 0 and step 1.
+            // Rows added through the table get key values in steps of 1, from the largest loaded
+            // key plus 1, or from 0 in an empty table.
+            long seed = 0;
+            foreach (DataRow dr in dt.Rows)
+            {
+                seed = Math.Max(seed, (long)dr[primaryKeyColumn] + 1);
+            }
+
             dt.Columns[primaryKeyColumn].AutoIncrement = true;
-            dt.Columns[primaryKeyColumn].AutoIncrementSeed = 0;
+            dt.Columns[primaryKeyColumn].AutoIncrementSeed = seed;
             dt.Columns[primaryKeyColumn].AutoIncrementStep = 1;
 
             return dt;
@@ -763,7 +805,7 @@ namespace SoltaDor.Excel
             foreach (DataColumn dc in dt.PrimaryKey)
             {
                 // Part of Where-clause "Where [col1]=? And [col2]=?..."
-                selectString = AppendWithAnd(selectString, dc.ColumnName + "=?");
+                selectString = AppendWithAnd(selectString, "[" + dc.ColumnName + "]=?");
             }
 
             // Loop all columns and create insert and update columns
@@ -779,8 +821,8 @@ namespace SoltaDor.Excel
                     AppendWithComma(updateString, "[" + dc.ColumnName + "]") + "=?";
             }
 
-            // With key column ID this yields " Where ID=?". Key names are not bracketed here,
-            // unlike in the SET and INSERT lists.
+            // With key column ID this yields " Where [ID]=?". Key names are bracketed, as in the
+            // SET and INSERT lists.
             selectString = " Where " + selectString;
 
             // http://www.java2s.com/Code/VB/ADO-Database/InsertintoanExcelworksheet.htm

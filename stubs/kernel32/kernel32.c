@@ -5,13 +5,13 @@
  *
  * - LoadLibraryEx reads the whole file into memory (as LOAD_LIBRARY_AS_DATAFILE would map it);
  *   a file that is not a PE gives NULL.
- * - EnumResourceNames, FindResource, SizeofResource, LoadResource and LockResource walk the
- *   resource directory (type, name, language) of that copy. Only integer ids are handled.
- * - FreeLibrary releases the copy; a module freed inside an EnumResourceNames callback stays
- *   readable until the enumeration returns.
+ * - EnumResourceNames, EnumResourceLanguages, FindResource, SizeofResource, LoadResource and
+ *   LockResource walk the resource directory (type, name, language) of that copy. Only integer
+ *   ids are handled.
+ * - FreeLibrary releases the copy.
  * - BeginUpdateResource, UpdateResource and EndUpdateResource rewrite an existing resource in
  *   place with its new size. New bytes must fit in the space the old resource had; resources
- *   are neither added nor moved, and the language given is used only to pick the entry.
+ *   are neither added nor moved, so an update in a language the resource does not have fails.
  *
  * Paths take '\' as '/', as Windows does. Built as libkernel32.so, which SoltaDor.dll.config
  * maps "kernel32.dll" to on systems other than Windows.
@@ -23,13 +23,13 @@
 
 typedef int BOOL;
 typedef int (*EnumResNamesProc)(void *module, int type, int name, void *param);
+typedef int (*EnumResLangProc)(void *module, intptr_t type, intptr_t name, uint16_t lang, void *param);
 
 typedef struct
 {
     unsigned char *data;
     long size;
     uint32_t rsrc_rva;   /* RVA of the resource directory */
-    int refs;
 } PeImage;
 
 typedef struct
@@ -93,7 +93,6 @@ static PeImage *read_image(const char *path)
     img->data = malloc(img->size > 0 ? img->size : 1);
     long got = (long)fread(img->data, 1, img->size, f);
     fclose(f);
-    img->refs = 1;
 
     long pe = img->size >= 0x40 ? (long)u32(img->data + 0x3C) : 0;
     if (got != img->size || img->size < 0x40 || img->data[0] != 'M' || img->data[1] != 'Z'
@@ -115,11 +114,8 @@ static PeImage *read_image(const char *path)
 
 static void release(PeImage *img)
 {
-    if (--img->refs == 0)
-    {
-        free(img->data);
-        free(img);
-    }
+    free(img->data);
+    free(img);
 }
 
 /* The entry of the given id in a resource directory, 0 when absent. */
@@ -162,7 +158,7 @@ static long find_data_entry(const PeImage *img, int type, int name, int lang)
     }
     uint32_t langs = names & 0x7FFFFFFFu;
     uint32_t data = lang >= 0 ? find_entry(img, root, langs, lang, 0) : 0;
-    if (data == 0)
+    if (data == 0 && lang < 0)
     {
         data = find_entry(img, root, langs, 0, 1);
     }
@@ -201,7 +197,6 @@ BOOL EnumResourceNames(void *module, int type, EnumResNamesProc callback, void *
         return 0;
     }
     int named = u16(img->data + at + 12), count = named + u16(img->data + at + 14);
-    img->refs++;
     for (int i = named; i < count && at + 24 + i * 8 <= img->size; i++)
     {
         if (!callback(module, type, (int)u32(img->data + at + 16 + i * 8), param))
@@ -209,7 +204,32 @@ BOOL EnumResourceNames(void *module, int type, EnumResNamesProc callback, void *
             break;
         }
     }
-    release(img);
+    return 1;
+}
+
+BOOL EnumResourceLanguages(void *module, intptr_t type, intptr_t name, EnumResLangProc callback, void *param)
+{
+    PeImage *img = module;
+    long root = img->rsrc_rva ? rva_to_offset(img, img->rsrc_rva) : -1;
+    uint32_t types = root < 0 ? 0 : find_entry(img, root, 0, (int)type, 0);
+    uint32_t names = (types & 0x80000000u) ? find_entry(img, root, types & 0x7FFFFFFFu, (int)name, 0) : 0;
+    if (!(names & 0x80000000u))
+    {
+        return 0;
+    }
+    long at = root + (names & 0x7FFFFFFFu);
+    if (at + 16 > img->size)
+    {
+        return 0;
+    }
+    int count = u16(img->data + at + 12) + u16(img->data + at + 14);
+    for (int i = 0; i < count && at + 24 + i * 8 <= img->size; i++)
+    {
+        if (!callback(module, type, name, (uint16_t)u32(img->data + at + 16 + i * 8), param))
+        {
+            break;
+        }
+    }
     return 1;
 }
 

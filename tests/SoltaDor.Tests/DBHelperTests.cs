@@ -37,6 +37,10 @@ namespace SoltaDor.Tests
             Assert.Contains("          <td class=\"n\"><p>Nut</p></td>" + nl + "          <td><p>3,5 &lt;mm&gt;</p></td>", html);
             Assert.Contains("<td><i title=\"DbNull\">null</i></td>", html);
             Assert.Equal("{\"Empty\" : []}", DBHelper.AsJSON(new DataTable("Empty") { Columns = { "A" } }));
+
+            dt.Rows[1]["Note"] = "say \"hi\"\\";
+            Assert.Contains("\"Note\" : \"say \\\"hi\\\"\\\\\"}", DBHelper.AsJSON(dt));
+            Assert.EndsWith("2| Bolt| \"say \"\"hi\"\"\\\"" + nl, DBHelper.AsCSV(dt, "|"));
         }
 
         [Fact]
@@ -47,17 +51,18 @@ namespace SoltaDor.Tests
             Assert.Equal("Items", back.TableName);
             Assert.Equal(2, back.Rows.Count);
             Assert.Equal("Bolt", back.Rows[1]["Name"]);
+            Assert.Equal(2, DBHelper.GetDataTable("<?xml version=\"1.0\" standalone=\"yes\"?>" + DBHelper.AsXML(Items())).Rows.Count);
             Exception e = Assert.Throws<Exception>(() => DBHelper.GetDataTable("<Items><Id>1</Id></Items>"));
             Assert.Equal("Not correct xml format!", e.Message);
         }
 
         [Fact]
-        public void GetNameValuePair_DotsCommasAndEncodesMarkup()
+        public void GetNameValuePair_DotsCommasAndEncodesMarkupAndUrl()
         {
             DataRow row = Items().Rows[0];
             row["Name"] = "<b>Nut</b>";
 
-            Assert.Equal("Id=1&Name=" + Convert.ToBase64String(System.Text.Encoding.UTF8.GetBytes("<b>Nut</b>")) + "&Note=3.5 <mm>",
+            Assert.Equal("Id=1&Name=PGI%2bTnV0PC9iPg%3d%3d&Note=3.5+%3cmm%3e",
                 DBHelper.GetNameValuePair(row));
         }
 

@@ -35,6 +35,7 @@ namespace SoltaDor.Tests
             Manifest first = new ManifestHelper().ProcessFilesMain(ManifestHelper.Action.ReplaceToken, dir);
             Assert.Equal("Updated successfully", first.Files.Single().message);
             Assert.False(HasToken(app));
+            Assert.Contains("<!-- Größe -->", Encoding.UTF8.GetString(File.ReadAllBytes(app)));
 
             Manifest second = new ManifestHelper().ProcessFilesMain(ManifestHelper.Action.ReplaceToken, dir);
             Assert.Equal("Nothing to update", second.Files.Single().message);

@@ -99,7 +99,7 @@ namespace SoltaDor.Tests
                 + "--gc0p4Jq0M2Yt08j34c0p" + nl
                 + "Content-Disposition: file; name=\"file0\"; filename=\"file0.zip\"" + nl
                 + "Content-Transfer-Encoding: base64" + nl + "Content-Type: application/octet-stream" + nl + nl
-                + "AQID" + nl + "--gc0p4Jq0M2Yt08j34c0p" + nl + nl, received[0]);
+                + "AQID" + nl + "--gc0p4Jq0M2Yt08j34c0p--" + nl + nl, received[0]);
         }
 
         [Fact]

@@ -65,9 +65,9 @@ namespace SoltaDor.Tests
             Environment.SetEnvironmentVariable("PATH", AppDomain.CurrentDomain.BaseDirectory + ":" + path);
             try
             {
-                Utils.ExecuteCommandSync("echo sync > " + dir + "/sync");
+                Utils.ExecuteCommandSync("seq 100000 && echo sync > " + dir + "/sync");
+                Assert.Equal("sync\n", File.ReadAllText(Path.Combine(dir, "sync")));
                 Utils.ExecuteCommandAsync("echo async > " + dir + "/async");
-                Assert.Equal("sync\n", WaitForFile(Path.Combine(dir, "sync")));
                 Assert.Equal("async\n", WaitForFile(Path.Combine(dir, "async")));
             }
             finally
