@@ -195,14 +195,7 @@ namespace SoltaDor.Excel
         public object GetValue(string sheetname, string cellname)
         {
             cellname = GetSingleCellRange(cellname);
-            // A single cell has no header row, so it is read with HDR=No, as in SetValue.
-            bool header = Header;
-            if (header)
-            {
-                Header = false;
-            }
-
-            try
+            return WithoutHeader(() =>
             {
                 EnsureOpen();
                 OleDbCommand cmd = CreateSelectCommand(sheetname, cellname);
@@ -210,14 +203,7 @@ namespace SoltaDor.Excel
                 object retValue = cmd.ExecuteScalar();
                 CloseOrKeep();
                 return retValue;
-            }
-            finally
-            {
-                if (header)
-                {
-                    Header = true;
-                }
-            }
+            });
         }
 
         /// <summary>
@@ -228,30 +214,16 @@ namespace SoltaDor.Excel
         /// <param name="value">The value to set in the specified cell.</param>
         public void SetValue(string sheetname, string cellname, object value)
         {
-            // A single cell has no header row, so it is written with HDR=No, where its column is
-            // F1. Changing Header drops the connection, so the next EnsureOpen uses the new value.
-            bool header = Header;
-            if (header)
-            {
-                Header = false;
-            }
-
-            try
+            WithoutHeader(() =>
             {
                 EnsureOpen();
                 cellname = GetSingleCellRange(cellname);
                 OleDbCommand cmd =
                     GetSheetQuerySingleValueUpdate(sheetname, cellname, value);
-                cmd.ExecuteNonQuery();
+                int rows = cmd.ExecuteNonQuery();
                 CloseOrKeep();
-            }
-            finally
-            {
-                if (header)
-                {
-                    Header = true;
-                }
-            }
+                return rows;
+            });
         }
 
         /// <summary>
@@ -566,6 +538,34 @@ namespace SoltaDor.Excel
         private static string GetSingleCellRange(string strCell)
         {
             return strCell + ":" + strCell;
+        }
+
+        /// <summary>
+        /// Runs a command on a single cell, which has no header row: with Header set, the command
+        /// runs with HDR=No, where the cell's column is F1. Changing Header drops the connection,
+        /// so the command's EnsureOpen uses the new value. Header is set back afterwards.
+        /// </summary>
+        /// <param name="command">The command on the cell.</param>
+        /// <returns>The result of <c>command</c>.</returns>
+        private T WithoutHeader<T>(Func<T> command)
+        {
+            bool header = Header;
+            if (header)
+            {
+                Header = false;
+            }
+
+            try
+            {
+                return command();
+            }
+            finally
+            {
+                if (header)
+                {
+                    Header = true;
+                }
+            }
         }
 
         /// <summary>
