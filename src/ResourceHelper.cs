@@ -11,28 +11,22 @@ namespace SoltaDor
     {
         public static string GetStringFromResource(string resourceName)
         {
-            string result;
             // GetCallingAssembly resolves to the assembly that invoked this method, so each caller
             // reads its own resources.
-            Assembly entryAssembly = Assembly.GetCallingAssembly();
+            Assembly callingAssembly = Assembly.GetCallingAssembly();
 
-            using (Stream fileStream = entryAssembly.GetManifestResourceStream(resourceName))
+            using (Stream fileStream = callingAssembly.GetManifestResourceStream(resourceName))
             using (StreamReader reader = new StreamReader(fileStream))
-                result = reader.ReadToEnd();
-
-            return result;
+                return reader.ReadToEnd();
         }
 
         public static byte[] BinaryFromResource(string resourceName)
         {
-            byte[] result;
-            Assembly entryAssembly = Assembly.GetCallingAssembly();
+            Assembly callingAssembly = Assembly.GetCallingAssembly();
 
-            using (Stream fileStream = entryAssembly.GetManifestResourceStream(resourceName))
+            using (Stream fileStream = callingAssembly.GetManifestResourceStream(resourceName))
             using (BinaryReader reader = new BinaryReader(fileStream))
-                result = reader.ReadBytes(100000000);
-
-            return result;
+                return reader.ReadBytes(100000000);
         }
 
         /// <summary>
@@ -40,8 +34,8 @@ namespace SoltaDor
         /// </summary>
         public static Stream StreamFromResource(string resourceName)
         {
-            Assembly entryAssembly = Assembly.GetCallingAssembly();
-            return entryAssembly.GetManifestResourceStream(resourceName);
+            Assembly callingAssembly = Assembly.GetCallingAssembly();
+            return callingAssembly.GetManifestResourceStream(resourceName);
         }
 
         public static System.Collections.Generic.List<string> GetLinesFromResources(string resourceName)
