@@ -65,13 +65,13 @@ namespace SoltaDor
         {
             // Names that appear with more than one version are conflicts. Every file mapped to any
             // of those versions is flagged.
-            var ManifestConflication =
+            var conflictingNames =
                 from ManifestsRow in dsManifest.Manifests
                 group ManifestsRow by ManifestsRow.name into grouped
                 where grouped.Count() > 1
                 select grouped.Key;
 
-            foreach (var name in ManifestConflication)
+            foreach (var name in conflictingNames)
             {
                 var matching_maps =
                     from map in dsManifest.map 
@@ -125,12 +125,12 @@ namespace SoltaDor
         unsafe private void ReplaceToken(IntPtr hModule, IntPtr ipResInfo, int lpszName)
         {
             uint res_size = NativeMethods.SizeofResource(hModule, ipResInfo);
-            IntPtr y = NativeMethods.LoadResource(hModule, ipResInfo);
-            if (y != IntPtr.Zero)
+            IntPtr hResData = NativeMethods.LoadResource(hModule, ipResInfo);
+            if (hResData != IntPtr.Zero)
             {
-                IntPtr z = NativeMethods.LockResource(y);
-                byte[] arr = new byte[(uint)res_size];
-                Marshal.Copy(z, arr, 0, (int)res_size);
+                IntPtr resData = NativeMethods.LockResource(hResData);
+                byte[] arr = new byte[res_size];
+                Marshal.Copy(resData, arr, 0, (int)res_size);
                 string s1 = Encoding.UTF8.GetString(arr);
                 // Both the double-quoted and the single-quoted form of the attribute are removed.
                 // If neither is present the strings are equal and nothing is written.
@@ -174,12 +174,12 @@ namespace SoltaDor
         private void LookupCpp(IntPtr hModule, IntPtr ipResInfo, int lpszName)
         {
             uint res_size = NativeMethods.SizeofResource(hModule, ipResInfo);
-            IntPtr y = NativeMethods.LoadResource(hModule, ipResInfo);
-            if (y != IntPtr.Zero)
+            IntPtr hResData = NativeMethods.LoadResource(hModule, ipResInfo);
+            if (hResData != IntPtr.Zero)
             {
-                IntPtr z = NativeMethods.LockResource(y);
-                byte[] arr = new byte[(uint)res_size];
-                Marshal.Copy(z, arr, 0, (int)res_size);
+                IntPtr resData = NativeMethods.LockResource(hResData);
+                byte[] arr = new byte[res_size];
+                Marshal.Copy(resData, arr, 0, (int)res_size);
                 string s1 = Encoding.UTF8.GetString(arr);
 
                 this.FindSideBySide(s1, "Microsoft.VC");
@@ -344,7 +344,7 @@ namespace SoltaDor
             }
             return file;
         }
-        private ManifestHelper.Action m_action = Action.ReplaceToken;
+        private Action m_action = Action.ReplaceToken;
         private Manifest.FilesRow file_in_process;
         private IntPtr update_in_process;
         private string SxSdir;
