@@ -599,7 +599,7 @@ namespace SoltaDor.Excel
         {
             if (!string.IsNullOrEmpty(strSource.Trim()))
             {
-                strSource = strSource = strSource + ", ";
+                strSource = strSource + ", ";
             }
 
             return strSource + strAdd;
@@ -616,7 +616,7 @@ namespace SoltaDor.Excel
         {
             if (!string.IsNullOrEmpty(strSource.Trim()))
             {
-                strSource = strSource = strSource + " and ";
+                strSource = strSource + " and ";
             }
 
             return strSource + strAdd;
