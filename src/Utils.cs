@@ -342,7 +342,7 @@ namespace SoltaDor
                     if (nl.Count == 0)
                         nodeValue = null;
                     else if (nl.Count == 1 && nl[0] is XmlText)
-                        nodeValue = ((XmlText)(nl[0])).InnerText;
+                        nodeValue = nl[0].InnerText;
                 }
             }
             // Add nodeValue to ArrayList associated with each nodeName
